@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -11,38 +10,30 @@ using Xunit;
 
 namespace SourceServerWatchdog.Tests
 {
-    // One class, so that the tests that kill processes named srcds never run in parallel.
+    // One class, so that the tests, which share the folder and kill processes named srcds, run one at a time.
     public class WatchdogTests
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        // The build puts the program, its settings files and the srcds.exe stand-in here, as in a server's folder.
+        private static readonly string folder = AppDomain.CurrentDomain.BaseDirectory;
         private readonly StringBuilder output = new StringBuilder();
 
-        private static int FreePort()
+        private static TcpListener Listen()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            return listener;
         }
 
-        // Lays out the server's folder as a user has it and starts "mono SourceServerWatchdog.exe" there.
+        private static int Port(TcpListener listener) { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+
         private Process Start(int port)
         {
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*")
-                .Where(f => Path.GetFileName(f).StartsWith("srcds") || f.EndsWith("SourceServerWatchdog.exe")))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
-            File.WriteAllText(Path.Combine(folder, "localip.txt"), "127.0.0.1");
             File.WriteAllText(Path.Combine(folder, "parameters.txt"), "-console -port " + port);
-            ProcessStartInfo info = new ProcessStartInfo("mono", "SourceServerWatchdog.exe")
+            Process watchdog = Process.Start(new ProcessStartInfo("mono", "SourceServerWatchdog.exe")
             {
                 WorkingDirectory = folder, UseShellExecute = false,
                 RedirectStandardInput = true, RedirectStandardOutput = true
-            };
-            Process watchdog = Process.Start(info);
+            });
             watchdog.OutputDataReceived += (s, e) => { lock (output) { output.AppendLine(e.Data); } };
             watchdog.BeginOutputReadLine();
             return watchdog;
@@ -50,10 +41,10 @@ namespace SourceServerWatchdog.Tests
 
         private string Output { get { lock (output) { return output.ToString(); } } }
 
-        private void WaitFor(string text, int seconds = 20)
+        private void WaitFor(string pattern)
         {
-            for (int i = 0; i < seconds * 10 && !Output.Contains(text); i++) { Thread.Sleep(100); }
-            Assert.Contains(text, Output);
+            for (int i = 0; i < 200 && !Regex.IsMatch(Output, pattern); i++) { Thread.Sleep(100); }
+            Assert.Matches(pattern, Output);
         }
 
         private static void Exit(Process watchdog)
@@ -66,10 +57,9 @@ namespace SourceServerWatchdog.Tests
         [Fact]
         public void OpenPortIsReportedAndNothingRestarts()
         {
-            TcpListener server = new TcpListener(IPAddress.Loopback, FreePort());
-            server.Start();
-            Process watchdog = Start(((IPEndPoint)server.LocalEndpoint).Port);
-            WaitFor("Checking port... Success!");
+            TcpListener server = Listen();
+            Process watchdog = Start(Port(server));
+            WaitFor(@"Checking port\.\.\.\n.*Checking port\.\.\. Success!");
             Exit(watchdog);
             server.Stop();
             Assert.DoesNotContain("Port closed!", Output);
@@ -78,49 +68,35 @@ namespace SourceServerWatchdog.Tests
         [Fact]
         public void ClosedPortKillsSrcdsAndRestartsIt()
         {
-            int port = FreePort();
-            Process watchdog = null;
+            TcpListener free = Listen();
+            int port = Port(free);
+            free.Stop();
+            Process old = Process.Start(new ProcessStartInfo(Path.Combine(folder, "srcds.exe"), "-port 0")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true
+            });
+            old.StandardOutput.ReadLine();
+            Process watchdog = Start(port);
             try
             {
-                string standIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "srcds.exe");
-                Process old = Process.Start(new ProcessStartInfo(standIn, "-port " + FreePort())
-                {
-                    UseShellExecute = false, RedirectStandardOutput = true
-                });
-                old.StandardOutput.ReadLine();
-                Stopwatch clock = Stopwatch.StartNew();
-                watchdog = Start(port);
-                WaitFor("Restarted!");
-                int at = 0;
-                foreach (string line in new[] { "Port closed!", "Killing process...", "Starting process...", "Restarted!" })
-                {
-                    at = Output.IndexOf(line, at);
-                    Assert.True(at >= 0, line);
-                }
+                WaitFor(@"Port closed!.*\n.*Killing process\.\.\.\n.*Starting process\.\.\.\n.*Restarted!");
                 Assert.True(old.WaitForExit(10000));
-                bool accepts = false;
-                for (int i = 0; i < 100 && !accepts; i++)
-                {
-                    try { new TcpClient("127.0.0.1", port).Close(); accepts = true; } catch (SocketException) { Thread.Sleep(100); }
-                }
-                Assert.True(accepts);
-                Thread.Sleep(Math.Max(0, 17000 - (int)clock.ElapsedMilliseconds));
-                Assert.Single(Regex.Matches(Output, "Checking port...").Cast<Match>());
+                Thread.Sleep(17000);
+                new TcpClient("127.0.0.1", port).Close();
+                Assert.Single(Regex.Matches(Output, "Checking port"));
                 Exit(watchdog);
             }
             finally
             {
                 foreach (Process srcds in Process.GetProcessesByName("srcds")) { srcds.Kill(); }
-                if (watchdog != null && !watchdog.HasExited) { watchdog.Kill(); }
             }
         }
 
         [Fact]
         public void AnyLineButExitIsAnsweredAndExitEnds()
         {
-            TcpListener server = new TcpListener(IPAddress.Loopback, FreePort());
-            server.Start();
-            Process watchdog = Start(((IPEndPoint)server.LocalEndpoint).Port);
+            TcpListener server = Listen();
+            Process watchdog = Start(Port(server));
             watchdog.StandardInput.WriteLine("status");
             watchdog.StandardInput.WriteLine("");
             WaitFor("Type exit to close.\nType exit to close.");
