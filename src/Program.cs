@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace SourceServerWatchdog
 {
@@ -9,7 +10,9 @@ namespace SourceServerWatchdog
             Watchdog watchdog = new Watchdog();
 
             // The watchdog runs on timer threads, so Main only blocks here until "exit" is typed.
-            while(Console.ReadLine() != "exit") { Console.WriteLine("Type exit to close."); }
+            // At the end of input, "exit" can no longer come, so it blocks for good instead of spinning.
+            string line;
+            while((line = Console.ReadLine()) != "exit") { if (line == null) { Thread.Sleep(Timeout.Infinite); } Console.WriteLine("Type exit to close."); }
         }
     }
 }

@@ -57,6 +57,7 @@ namespace SourceServerWatchdog
             }
             catch (Exception e)
             {
+                client.Close();
                 return false;
             }
         }
