@@ -44,7 +44,7 @@ namespace SourceServerWatchdog
             Timer_Elapsed(null, null);
         }
 
-        private bool OpenPort()
+        private bool IsPortOpen()
         {
             TcpClient client = new TcpClient();
             try
@@ -85,7 +85,7 @@ namespace SourceServerWatchdog
            { 
                 console.UpdateLine("Checking port...");
 
-                if (OpenPort())
+                if (IsPortOpen())
                 {
                     console.UpdateLine("Checking port... Success!");
                 }
