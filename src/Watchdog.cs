@@ -55,7 +55,7 @@ namespace SourceServerWatchdog
                 client.Close();
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 client.Close();
                 return false;
