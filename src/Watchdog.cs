@@ -78,11 +78,10 @@ namespace SourceServerWatchdog
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-           // The timer keeps firing every 15 seconds; ticks inside the post-restart window do
-           // nothing.
-           if (DateTime.Now < ignoreUntilTime) { }
-            else
-           { 
+            // The timer keeps firing every 15 seconds; ticks inside the post-restart window do
+            // nothing.
+            if (DateTime.Now >= ignoreUntilTime)
+            {
                 console.UpdateLine("Checking port...");
 
                 if (IsPortOpen())
